@@ -134,7 +134,7 @@ internal sealed class GoogleOidcClient(HttpClient http, PluginHttp pluginHttp, G
         if (!string.Equals(jwk.KeyType, RsaKeyType, StringComparison.Ordinal)
             || string.IsNullOrEmpty(jwk.KeyId)
             || jwk.Use is not null && !string.Equals(jwk.Use, SignatureUse, StringComparison.Ordinal)
-            || jwk.Algorithm is not null && !string.Equals(jwk.Algorithm, "RS256", StringComparison.Ordinal)
+            || jwk.Algorithm is not null && !string.Equals(jwk.Algorithm, IdTokenValidator.Rs256, StringComparison.Ordinal)
             || !Base64Url.TryDecode(jwk.Modulus, out byte[]? modulus)
             || !Base64Url.TryDecode(jwk.Exponent, out byte[]? exponent))
         {
@@ -155,7 +155,7 @@ internal sealed class GoogleOidcClient(HttpClient http, PluginHttp pluginHttp, G
         }
         DiscoveryWire wire = Read<DiscoveryWire>(answer, DiscoveryOperation);
         // The issuer must match exactly, with no trailing slash.
-        if (!string.Equals(wire.Issuer, "https://accounts.google.com", StringComparison.Ordinal)
+        if (!string.Equals(wire.Issuer, GoogleIssuers.Https, StringComparison.Ordinal)
             || !TryHttps(wire.TokenEndpoint, out Uri? tokenEndpoint) || tokenEndpoint is null
             || !TryHttps(wire.JwksUri, out Uri? jwksUri) || jwksUri is null)
         {
@@ -189,8 +189,7 @@ internal sealed class GoogleOidcClient(HttpClient http, PluginHttp pluginHttp, G
             using HttpResponseMessage response = await pluginHttp.SendAsync(http, request, GoogleEndpoints.Timeout, ct);
             // The final host is checked before the body is read.
             PluginHttp.EnsureFinalHost(response, address);
-            // The body is capped at 65536 bytes.
-            byte[] answer = await pluginHttp.ReadBoundedAsync(response, 65536, GoogleEndpoints.Timeout, ct);
+            byte[] answer = await pluginHttp.ReadBoundedAsync(response, GoogleEndpoints.MaxAnswerBytes, GoogleEndpoints.Timeout, ct);
             return (response.StatusCode, answer);
         }
         catch (PluginHttpException)
