@@ -70,10 +70,9 @@ public sealed class GoogleSignInPlugin : ISignInPlugin
         ct.ThrowIfCancellationRequested();
 
         GoogleClientOptions client = _settings.ReadClient();
-        var challenge = new SignInChallenge(
+        return Task.FromResult(new SignInChallenge(
             AuthorizationAddress.Build(_endpoints.Authorization, client.ClientId, context, client.HostedDomain),
-            SignInResponseMode.ProviderRedirect);
-        return Task.FromResult(challenge);
+            SignInResponseMode.ProviderRedirect));
     }
 
     public async Task<SignInResult> CompleteAsync(SignInCallbackContext context, CancellationToken ct)

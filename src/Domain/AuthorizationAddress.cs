@@ -69,7 +69,6 @@ public static class AuthorizationAddress
 
         // Setting Query replaces any query already on the configured endpoint rather than
         // appending to it.
-        var builder = new UriBuilder(authorizationEndpoint) { Query = query.ToString() };
-        return builder.Uri;
+        return new UriBuilder(authorizationEndpoint) { Query = query.ToString() }.Uri;
     }
 }

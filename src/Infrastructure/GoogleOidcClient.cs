@@ -56,7 +56,7 @@ internal sealed class GoogleOidcClient(HttpClient http, PluginHttp pluginHttp, G
         {
             throw new GoogleApiException(ExchangeOperation, GoogleFailureKind.UnreadableAnswer, (int)status);
         }
-        return wire.IdToken!;
+        return wire.IdToken;
     }
 
     public async Task<SigningKeySet> GetSigningKeysAsync(bool refresh, CancellationToken ct)
@@ -140,7 +140,7 @@ internal sealed class GoogleOidcClient(HttpClient http, PluginHttp pluginHttp, G
         {
             return null;
         }
-        SigningKey key = new(jwk.KeyId!, modulus!, exponent!);
+        SigningKey key = new(jwk.KeyId, modulus, exponent);
         // Rejected keys are skipped rather than failing the whole set.
         return key.IsStrongEnough ? key : null;
     }

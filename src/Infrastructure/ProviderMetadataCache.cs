@@ -78,8 +78,10 @@ internal sealed class ProviderMetadataCache
             // A refresh request reuses keys read under a minute ago and refetches anything older.
             // Read 30 s ago it reuses them; read 90 s ago it fetches. Without refresh, keys last
             // an hour.
-            var cached = _keys is not null && (refresh ? age < MinKeyRefreshInterval : age < KeyLifetime);
-            if (cached) return _keys!;
+            if (_keys is not null && (refresh ? age < MinKeyRefreshInterval : age < KeyLifetime))
+            {
+                return _keys;
+            }
 
             _keys = await fetch(ct);
             _keysReadAt = now;
