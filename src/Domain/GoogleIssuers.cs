@@ -13,6 +13,6 @@ public static class GoogleIssuers
     /// Exact ordinal match, so a different case, a trailing slash or surrounding whitespace is not
     /// Google.
     /// </summary>
-    public static bool IsGoogle(string issuer) =>
+    public static bool IsGoogle(string? issuer) =>
         string.Equals(issuer, Https, StringComparison.Ordinal) || string.Equals(issuer, Bare, StringComparison.Ordinal);
 }
