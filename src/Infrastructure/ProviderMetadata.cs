@@ -1,7 +1,3 @@
-using Renrelia.Hostpanel.Plugins.GoogleSignIn.Domain;
-using Renrelia.Hostpanel.Plugins.GoogleSignIn.Domain.Enums;
-using Renrelia.Hostpanel.Plugins.GoogleSignIn.Domain.Exceptions;
-using Renrelia.Hostpanel.Plugins.GoogleSignIn.Infrastructure.Configuration;
 namespace Renrelia.Hostpanel.Plugins.GoogleSignIn.Infrastructure;
 
 /// <summary>
