@@ -23,10 +23,10 @@ public static class ExternalIdentityFactory
             claims.Subject ?? string.Empty,
             email,
             email is not null && claims.EmailVerified,
-            Blank(claims.GivenName),
-            Blank(claims.FamilyName));
+            TrimmedOrNull(claims.GivenName),
+            TrimmedOrNull(claims.FamilyName));
     }
 
-    private static string? Blank(string? name) => string.IsNullOrWhiteSpace(name) ? null : name.Trim();
+    private static string? TrimmedOrNull(string? name) => string.IsNullOrWhiteSpace(name) ? null : name.Trim();
 
 }
