@@ -4,7 +4,7 @@ namespace Renrelia.Hostpanel.Plugins.GoogleSignIn.Infrastructure.Dtos;
 
 /// <summary>
 /// The wire shape of OpenID Connect discovery. It stops here: the domain only ever sees
-/// <see cref="Domain.ProviderMetadata"/>, so a change to this contract cannot reach into the flow
+/// <see cref="ProviderMetadata"/>, so a change to this contract cannot reach into the flow
 /// maths. Every reference is held as text rather than parsed, because this is the boundary.
 /// </summary>
 internal sealed record DiscoveryWire(

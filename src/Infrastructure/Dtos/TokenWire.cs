@@ -4,7 +4,7 @@ namespace Renrelia.Hostpanel.Plugins.GoogleSignIn.Infrastructure.Dtos;
 
 /// <summary>
 /// The answer to a code exchange, or the reason there wasn't one. The two are kept apart because
-/// <see cref="Domain.TokenExchangeResult"/> must be able to say <em>why</em> the exchange failed: an
+/// <see cref="Domain.Exceptions.GoogleApiException"/> must be able to say <em>why</em> the exchange failed: an
 /// error nobody can see is not something anybody can fix.
 /// </summary>
 internal sealed record TokenWire([property: JsonPropertyName("id_token")] string? IdToken);
